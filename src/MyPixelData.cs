@@ -1,0 +1,144 @@
+using UnityEngine;
+using Vuforia;
+
+public partial class MyPixelData
+{
+	public MyPixelData()
+	{
+		Reset();
+	}
+
+	public float AspectRatio
+	{
+		get
+		{
+			float height = Height;
+			if (Valid && height != 0f)
+			{
+				// For example, 640x480 gives 1.333. Falls back to 1 when there is no valid frame
+				// or the height is zero.
+				return (float)Width / height;
+			}
+			return 1f;
+		}
+	}
+
+	public int Height { get; private set; }
+
+	public bool Valid { get; private set; }
+
+	public int Width { get; private set; }
+
+	public void Allocate(int width, int height)
+	{
+		Width = width;
+		Height = height;
+		pixels = new Color32[Width * Height];
+	}
+
+	public bool AverageColorNorm(float nx, float ny, int windowSize, ref Color32 color)
+	{
+		// nx and ny are fractions of the frame and are truncated toward zero. For example, nx 0.5
+		// on width 640 gives x 320.
+		int x = (int)(nx * (float)Width);
+		int y = (int)(ny * (float)Height);
+		return AverageColor(x, y, windowSize, ref color);
+	}
+
+	public static bool ColorsMatch(Color32 c1, Color32 c2)
+	{
+		return c1.r == c2.r && c1.g == c2.g && c1.b == c2.b && c1.a == c2.a;
+	}
+
+	public static bool ColorsMatchNoAlpha(Color32 c1, Color32 c2)
+	{
+		return c1.r == c2.r && c1.g == c2.g && c1.b == c2.b;
+	}
+
+	public bool Contains(int x, int y)
+	{
+		return Valid && x >= 0 && y >= 0 && x < Width && y < Height;
+	}
+
+	public bool CopyImage(Image image)
+	{
+		if (image == null)
+		{
+			// A null image clears any earlier buffer, so Valid is false afterwards.
+			Reset();
+			return false;
+		}
+		switch (image.PixelFormat)
+		{
+		case Image.PIXEL_FORMAT.RGB888:
+		{
+			if (Input.deviceOrientation == DeviceOrientation.LandscapeLeft)
+			{
+				Allocate(image.Width, image.Height);
+				for (int k = 0; k < Height; k++)
+				{
+					for (int l = 0; l < Width; l++)
+					{
+						int num4 = image.Stride * k + l * 3;
+						// Rows are stored bottom-up and each source row starts at Stride, not
+						// Width*3. With Height 480, source row 0 lands in buffer row 479.
+						pixels[(Height - 1 - k) * Width + l] = new Color32(image.Pixels[num4], image.Pixels[num4 + 1], image.Pixels[num4 + 2], byte.MaxValue);
+					}
+				}
+			}
+			else
+			{
+				Allocate(image.Width, image.Height);
+				for (int m = 0; m < Height; m++)
+				{
+					for (int n = 0; n < Width; n++)
+					{
+						int num5 = image.Stride * m + n * 3;
+						pixels[(Height - 1 - m) * Width + n] = new Color32(image.Pixels[num5], image.Pixels[num5 + 1], image.Pixels[num5 + 2], byte.MaxValue);
+					}
+				}
+			}
+			break;
+		}
+		case Image.PIXEL_FORMAT.GRAYSCALE:
+		{
+			Allocate(image.Width, image.Height);
+			for (int i = 0; i < Height; i++)
+			{
+				for (int j = 0; j < Width; j++)
+				{
+					int num = image.Stride * i + j;
+					// A grayscale pixel is a single byte, copied into r, g and b with alpha fully
+					// opaque.
+					pixels[(Height - 1 - i) * Width + j] = new Color32(image.Pixels[num], image.Pixels[num], image.Pixels[num], byte.MaxValue);
+				}
+			}
+			break;
+		}
+		}
+		Valid = true;
+		return true;
+	}
+
+	public bool GetPixelAt(int x, int y, ref Color32 color)
+	{
+		if (!Contains(x, y))
+		{
+			return false;
+		}
+		// Row-major index. Because of the flip on copy, y counts up from the bottom of the camera
+		// image.
+		color = pixels[y * Width + x];
+		return true;
+	}
+
+	private void Reset()
+	{
+		Width = 0;
+		Height = 0;
+		pixels = null;
+		Valid = false;
+	}
+
+	public Color32[] pixels;
+}
