@@ -255,6 +255,14 @@ public partial class ImageColorControl : MonoBehaviour, ITrackableEventHandler
 		return GetAverageColorFromExtractedTexture (x, y, windowSize, ref color);
 	}
 
+	public bool GetAverageColorFromExtractedTexture (int x, int y, int windowSize, ref Color32 color)
+	{
+		// The same checks and log lines as GetColorFromExtractedTexture, then the mean over the
+		// windowSize-wide square centred on (x, y), of the texels inside the texture.
+		return GetColorFromExtractedTexture (x, y, ref color) &&
+			MyPixelData.AverageColor (extractedPixels, extractedTexWidth, extractedTexHeight, x, y, windowSize, ref color);
+	}
+
 	public bool GetColorFromExtractedTexture (int x, int y, ref Color32 color)
 	{
 		if (extractedPixels == null) {

@@ -36,6 +36,35 @@ public partial class MyPixelData
 		pixels = new Color32[Width * Height];
 	}
 
+	public bool AverageColor(int x, int y, int windowSize, ref Color32 color)
+	{
+		return Contains(x, y) && AverageColor(pixels, Width, Height, x, y, windowSize, ref color);
+	}
+
+	public static bool AverageColor(Color32[] pixels, int width, int height, int x, int y, int windowSize, ref Color32 color)
+	{
+		// The mean over the windowSize-wide square centred on (x, y), of the pixels inside the
+		// width x height buffer. For example, a 3-wide window at the corner (0, 0) averages 4 pixels.
+		int r = 0, g = 0, b = 0, a = 0, count = 0;
+		for (int j = y - windowSize / 2; j < y - windowSize / 2 + windowSize; j++)
+		{
+			for (int i = x - windowSize / 2; i < x - windowSize / 2 + windowSize; i++)
+			{
+				if (i >= 0 && j >= 0 && i < width && j < height)
+				{
+					Color32 c = pixels[j * width + i];
+					r += c.r;
+					g += c.g;
+					b += c.b;
+					a += c.a;
+					count++;
+				}
+			}
+		}
+		color = new Color32((byte)(r / count), (byte)(g / count), (byte)(b / count), (byte)(a / count));
+		return true;
+	}
+
 	public bool AverageColorNorm(float nx, float ny, int windowSize, ref Color32 color)
 	{
 		// nx and ny are fractions of the frame and are truncated toward zero. For example, nx 0.5
