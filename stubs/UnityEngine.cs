@@ -17,7 +17,7 @@ namespace UnityEngine
 		static readonly List<(MonoBehaviour owner, IEnumerator routine, float resumeAt)> routines = new List<(MonoBehaviour, IEnumerator, float)>();
 		static readonly HashSet<MonoBehaviour> started = new HashSet<MonoBehaviour>();
 
-		// Forgets every object, the time, the input and the screen, as a fresh start of the app.
+		// Forgets every object, the time, the input and a request to quit, as a fresh start of the app.
 		public static void Reset()
 		{
 			live.Clear();
