@@ -80,17 +80,16 @@ namespace Vuforia
 			{
 				return null;
 			}
-			Image image = new Image { PixelFormat = format, Width = frameWidth, Height = frameHeight, Stride = frameWidth * 3, Pixels = (byte[])frameRgb.Clone() };
-			if (format == Image.PIXEL_FORMAT.GRAYSCALE)
+			if (format != Image.PIXEL_FORMAT.GRAYSCALE)
 			{
-				image.Stride = frameWidth;
-				image.Pixels = new byte[frameWidth * frameHeight];
-				for (int i = 0; i < image.Pixels.Length; i++)
-				{
-					image.Pixels[i] = (byte)Math.Round(0.299 * frameRgb[i * 3] + 0.587 * frameRgb[i * 3 + 1] + 0.114 * frameRgb[i * 3 + 2]);
-				}
+				return new Image { PixelFormat = format, Width = frameWidth, Height = frameHeight, Stride = frameWidth * 3, Pixels = (byte[])frameRgb.Clone() };
 			}
-			return image;
+			byte[] gray = new byte[frameWidth * frameHeight];
+			for (int i = 0; i < gray.Length; i++)
+			{
+				gray[i] = (byte)Math.Round(0.299 * frameRgb[i * 3] + 0.587 * frameRgb[i * 3 + 1] + 0.114 * frameRgb[i * 3 + 2]);
+			}
+			return new Image { PixelFormat = format, Width = frameWidth, Height = frameHeight, Stride = frameWidth, Pixels = gray };
 		}
 	}
 
