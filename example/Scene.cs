@@ -117,9 +117,9 @@ public class Scene
 	public void SaveTexture(string path)
 	{
 		Texture2D tex = ModelMaterial.mainTexture;
-		if (tex == null)
+		if (!tex)
 		{
-			throw new InvalidOperationException("the page's model shows no texture yet");
+			throw new InvalidOperationException("the page's model shows no texture");
 		}
 		Color32[] pixels = tex.GetPixels32();
 		using (FileStream f = File.Create(path))

@@ -351,9 +351,10 @@ public partial class ImageColorControl : MonoBehaviour, ITrackableEventHandler
 		SetContentEnabled (false);
 		isTracked = false;
 		internalTime = durationTime;
-		// Dropping the reference makes the next grab allocate a fresh texture. Materials still
-		// point to the old one until then.
+		// Dropping the reference makes the next grab allocate a fresh texture, so the old one is
+		// destroyed here. Materials show no texture until then.
 		if (extractedTex != null) {
+			Destroy (extractedTex);
 			extractedTex = null;
 		}
 	}

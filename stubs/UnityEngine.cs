@@ -95,6 +95,21 @@ namespace UnityEngine
 	public class Object
 	{
 		public string name;
+		bool destroyed;
+
+		// As in Unity, a destroyed object counts as false from then on.
+		public static implicit operator bool(Object obj)
+		{
+			return obj is not null && !obj.destroyed;
+		}
+
+		public static void Destroy(Object obj)
+		{
+			if (obj is not null)
+			{
+				obj.destroyed = true;
+			}
+		}
 
 		public static Object FindObjectOfType(Type type)
 		{

@@ -83,6 +83,7 @@ public class JobTests
 		Scene scene = Captured();
 		Texture2D first = scene.Control.extractedTex;
 		scene.Target.SetStatus(TrackableBehaviour.Status.NOT_FOUND);
+		Assert.False(first);
 		Assert.False(scene.Control.isTracked);
 		Assert.False(scene.Model.GetComponent<Renderer>().enabled);
 		scene.Target.SetStatus(TrackableBehaviour.Status.TRACKED);
