@@ -33,7 +33,7 @@ public class Manager : MonoBehaviour
 			}
 		}
 		if(Input.GetMouseButtonDown(0)){
-			StartCoroutine (sigleFocus ());
+			StartCoroutine (singleFocus ());
 		}
 		if (Input.GetKeyDown (KeyCode.Escape)) {
 			escapeTimes++;
@@ -52,7 +52,7 @@ public class Manager : MonoBehaviour
 		escapeTimes = 0;
 	}
 
-	IEnumerator sigleFocus ()
+	IEnumerator singleFocus ()
 	{
 		// A tap triggers one autofocus pass, then switches back to continuous mode after 1 s.
 		if (CameraDevice.Instance.SetFocusMode (CameraDevice.FocusMode.FOCUS_MODE_TRIGGERAUTO)) {
@@ -149,17 +149,17 @@ public partial class ImageColorControl : MonoBehaviour, ITrackableEventHandler
 		// This starts the page in the untracked state: content renderers are off and the timer is
 		// reset.
 		OnTrackingLost ();
-		setToolBarObjVisiBle (targetObj, false);
+		setToolBarObjVisible (targetObj, false);
 	}
 
 	private void CreateCaptureCue ()
 	{
-		float referenceObjctScale = transform.localScale.x;
+		float referenceObjectScale = transform.localScale.x;
 		captureCueGameObject = new GameObject ("Capture Cue [" + this.name + "]");
 		captureCueGameObject.transform.parent = this.gameObject.transform;
 		// The cue is a child of this object, so world-size offsets are divided by the local x
 		// scale. Only x is used, which assumes uniform scale.
-		captureCueGameObject.transform.localPosition = TargetBottomLeft / referenceObjctScale;
+		captureCueGameObject.transform.localPosition = TargetBottomLeft / referenceObjectScale;
 		captureCueGameObject.transform.localScale = Vector3.one;
 		MeshRenderer mr = captureCueGameObject.AddComponent<MeshRenderer> ();
 		mr.material = touMingMateria;
@@ -168,9 +168,9 @@ public partial class ImageColorControl : MonoBehaviour, ITrackableEventHandler
 		Mesh m = mf.sharedMesh;
 		m.vertices = new Vector3[] {
 			Vector3.zero,
-			TargetRight  / referenceObjctScale,
-			TargetRight / referenceObjctScale + TargetUp / referenceObjctScale,
-			TargetUp / referenceObjctScale,
+			TargetRight  / referenceObjectScale,
+			TargetRight / referenceObjectScale + TargetUp / referenceObjectScale,
+			TargetUp / referenceObjectScale,
 		};
 		m.uv = new Vector2[] {
 			new Vector2 (0f, 0f),
@@ -220,7 +220,7 @@ public partial class ImageColorControl : MonoBehaviour, ITrackableEventHandler
 							isTracked = true;
 							// The toolbar objects become visible only after a successful capture.
 							// OnTrackingFound shows them again only if isTracked is still set.
-							setToolBarObjVisiBle (targetObj, true);
+							setToolBarObjVisible (targetObj, true);
 							SetCueVisible (false);
 							exTexMateril.mainTexture = extractedTex;
 							// Returning here skips lines 217-218, so the cue stays hidden once the
@@ -301,11 +301,11 @@ public partial class ImageColorControl : MonoBehaviour, ITrackableEventHandler
 				Vector3 FramePt	= interpolateTargetSurfaceInWorldSpace(u, v);
 
 				// Adjust point for frame offset
-				Vector3 FrameAdjstPt = Manager.VideoFrame.AdjustPoint(Camera.main.WorldToViewportPoint (FramePt));
+				Vector3 FrameAdjustedPt = Manager.VideoFrame.AdjustPoint(Camera.main.WorldToViewportPoint (FramePt));
 				
 				// Turn normalised coordinates into texture point
-				int pixelX = (int)  (FrameAdjstPt.x * (pixels.Width - 1));
-				int pixelY = (int)  (FrameAdjstPt.y * (pixels.Height - 1));
+				int pixelX = (int)  (FrameAdjustedPt.x * (pixels.Width - 1));
+				int pixelY = (int)  (FrameAdjustedPt.y * (pixels.Height - 1));
 
 				// Skip if we are outside the frame
 
@@ -341,7 +341,7 @@ public partial class ImageColorControl : MonoBehaviour, ITrackableEventHandler
 		PageTracked = true;
 		SetContentEnabled (true);
 		if (isTracked) {
-			setToolBarObjVisiBle (targetObj, true);
+			setToolBarObjVisible (targetObj, true);
 		}
 	}
 
@@ -453,7 +453,7 @@ public partial class ImageColorControl : MonoBehaviour, ITrackableEventHandler
 		}
 	}
 
-	private void setToolBarObjVisiBle (GameObject go, bool visible)
+	private void setToolBarObjVisible (GameObject go, bool visible)
 	{
 		if (visible == false) {
 			go.layer = 8;
@@ -464,7 +464,7 @@ public partial class ImageColorControl : MonoBehaviour, ITrackableEventHandler
 			if (child.childCount > 0) {
 				// Recursion covers deeper descendants. Direct children are then set in this loop
 				// as well.
-				setToolBarObjVisiBle (child.gameObject, visible);
+				setToolBarObjVisible (child.gameObject, visible);
 			}
 			if (visible == false) {
 				child.gameObject.layer = 8;
@@ -477,7 +477,7 @@ public partial class ImageColorControl : MonoBehaviour, ITrackableEventHandler
 	public void forgetParam ()
 	{
 		isTracked = false;
-		setToolBarObjVisiBle (targetObj, false);
+		setToolBarObjVisible (targetObj, false);
 		internalTime = durationTime;
 	}
 
