@@ -104,26 +104,26 @@ public partial class MyPixelData
 			if (Input.deviceOrientation == DeviceOrientation.LandscapeLeft)
 			{
 				Allocate(image.Width, image.Height);
-				for (int k = 0; k < Height; k++)
+				for (int y = 0; y < Height; y++)
 				{
-					for (int l = 0; l < Width; l++)
+					for (int x = 0; x < Width; x++)
 					{
-						int num4 = image.Stride * k + l * 3;
+						int index = image.Stride * y + x * 3;
 						// Rows are stored bottom-up and each source row starts at Stride, not
 						// Width*3. With Height 480, source row 0 lands in buffer row 479.
-						pixels[(Height - 1 - k) * Width + l] = new Color32(image.Pixels[num4], image.Pixels[num4 + 1], image.Pixels[num4 + 2], byte.MaxValue);
+						pixels[(Height - 1 - y) * Width + x] = new Color32(image.Pixels[index], image.Pixels[index + 1], image.Pixels[index + 2], byte.MaxValue);
 					}
 				}
 			}
 			else
 			{
 				Allocate(image.Width, image.Height);
-				for (int m = 0; m < Height; m++)
+				for (int y = 0; y < Height; y++)
 				{
-					for (int n = 0; n < Width; n++)
+					for (int x = 0; x < Width; x++)
 					{
-						int num5 = image.Stride * m + n * 3;
-						pixels[(Height - 1 - m) * Width + n] = new Color32(image.Pixels[num5], image.Pixels[num5 + 1], image.Pixels[num5 + 2], byte.MaxValue);
+						int index = image.Stride * y + x * 3;
+						pixels[(Height - 1 - y) * Width + x] = new Color32(image.Pixels[index], image.Pixels[index + 1], image.Pixels[index + 2], byte.MaxValue);
 					}
 				}
 			}
@@ -132,14 +132,14 @@ public partial class MyPixelData
 		case Image.PIXEL_FORMAT.GRAYSCALE:
 		{
 			Allocate(image.Width, image.Height);
-			for (int i = 0; i < Height; i++)
+			for (int y = 0; y < Height; y++)
 			{
-				for (int j = 0; j < Width; j++)
+				for (int x = 0; x < Width; x++)
 				{
-					int num = image.Stride * i + j;
+					int index = image.Stride * y + x;
 					// A grayscale pixel is a single byte, copied into r, g and b with alpha fully
 					// opaque.
-					pixels[(Height - 1 - i) * Width + j] = new Color32(image.Pixels[num], image.Pixels[num], image.Pixels[num], byte.MaxValue);
+					pixels[(Height - 1 - y) * Width + x] = new Color32(image.Pixels[index], image.Pixels[index], image.Pixels[index], byte.MaxValue);
 				}
 			}
 			break;

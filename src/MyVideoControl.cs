@@ -15,9 +15,9 @@ public class MyVideoControl : MonoBehaviour, ITrackerEventHandler
 	{
 		// Scales the offset from the centre (0.5) and leaves z as it is. For example, x 1.0 with
 		// VideoXScale 0.8 becomes 0.9.
-		float num = 0.5f - pnt.x;
-		float num2 = 0.5f - pnt.y;
-		return new Vector3(0.5f - num * VideoXScale, 0.5f - num2 * VideoYScale, pnt.z);
+		float offsetX = 0.5f - pnt.x;
+		float offsetY = 0.5f - pnt.y;
+		return new Vector3(0.5f - offsetX * VideoXScale, 0.5f - offsetY * VideoYScale, pnt.z);
 	}
 
 	public void DoFocus()
@@ -51,19 +51,19 @@ public class MyVideoControl : MonoBehaviour, ITrackerEventHandler
 			VideoWidth = myPixelData.Width;
 			VideoHeight = myPixelData.Height;
 			// Fits the video to the screen by aspect. For a 800x480 screen and a 640x480 video:
-			// num is 640, which is not above 800, and num2 is 600, so VideoYScale is 480/600 =
-			// 0.8.
-			float num = (float)Screen.height * myPixelData.AspectRatio;
-			float num2 = (float)Screen.width / myPixelData.AspectRatio;
-			if (num > (float)Screen.width)
+			// widthAtScreenHeight is 640, which is not above 800, and heightAtScreenWidth is 600,
+			// so VideoYScale is 480/600 = 0.8.
+			float widthAtScreenHeight = (float)Screen.height * myPixelData.AspectRatio;
+			float heightAtScreenWidth = (float)Screen.width / myPixelData.AspectRatio;
+			if (widthAtScreenHeight > (float)Screen.width)
 			{
 				VideoYScale = 1f;
-				VideoXScale = (float)Screen.width / num;
+				VideoXScale = (float)Screen.width / widthAtScreenHeight;
 			}
 			else
 			{
 				VideoXScale = 1f;
-				VideoYScale = (float)Screen.height / num2;
+				VideoYScale = (float)Screen.height / heightAtScreenWidth;
 			}
 		}
 		return myPixelData;
