@@ -1,7 +1,6 @@
 using UnityEngine;
 using System.Collections;
 using Vuforia;
-using System;
 
 [RequireComponent(typeof(MyVideoControl))]
 public class Manager : MonoBehaviour
@@ -55,11 +54,9 @@ public class Manager : MonoBehaviour
 	IEnumerator singleFocus ()
 	{
 		// A tap triggers one autofocus pass, then switches back to continuous mode after 1 s.
-		if (CameraDevice.Instance.SetFocusMode (CameraDevice.FocusMode.FOCUS_MODE_TRIGGERAUTO)) {
-		}
+		CameraDevice.Instance.SetFocusMode (CameraDevice.FocusMode.FOCUS_MODE_TRIGGERAUTO);
 		yield return new WaitForSeconds (1.0f);
-		if (CameraDevice.Instance.SetFocusMode (CameraDevice.FocusMode.FOCUS_MODE_CONTINUOUSAUTO)) {
-		}
+		CameraDevice.Instance.SetFocusMode (CameraDevice.FocusMode.FOCUS_MODE_CONTINUOUSAUTO);
 	}
 }
 
@@ -215,8 +212,7 @@ public partial class ImageColorControl : MonoBehaviour, ITrackableEventHandler
 						// The timer is rewound before grabbing, so a failed grab (no valid frame)
 						// waits another full period before retrying.
 						internalTime = durationTime;
-						bool result = GrabTexture ();
-						if (result == true) {
+						if (GrabTexture ()) {
 							isTracked = true;
 							// The toolbar objects become visible only after a successful capture.
 							// OnTrackingFound shows them again only if isTracked is still set.
@@ -286,7 +282,6 @@ public partial class ImageColorControl : MonoBehaviour, ITrackableEventHandler
 
 	private bool GrabTexture ()
 	{
-		int StartTime = DateTime.Now.Second;
 		/* Grab the camera frame */
 		MyPixelData pixels = Manager.VideoFrame.GrabPixelData ();
 		if (!pixels.Valid) {
@@ -296,8 +291,8 @@ public partial class ImageColorControl : MonoBehaviour, ITrackableEventHandler
 		for (int y = 0; y < extractedTexHeight; y++) {
 			for (int x = 0; x < extractedTexWidth; x++) {
 				// Interpolate point on target's corner points in world space
-				float u	= (float)x / (float)(extractedTexWidth - 1);
-				float v	= (float)y / (float)(extractedTexHeight - 1);
+				float u	= (float)x / (extractedTexWidth - 1);
+				float v	= (float)y / (extractedTexHeight - 1);
 				Vector3 FramePt	= interpolateTargetSurfaceInWorldSpace(u, v);
 
 				// Adjust point for frame offset

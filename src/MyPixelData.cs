@@ -12,12 +12,11 @@ public partial class MyPixelData
 	{
 		get
 		{
-			float height = Height;
-			if (Valid && height != 0f)
+			if (Valid && Height != 0)
 			{
 				// For example, 640x480 gives 1.333. Falls back to 1 when there is no valid frame
 				// or the height is zero.
-				return (float)Width / height;
+				return (float)Width / Height;
 			}
 			return 1f;
 		}
@@ -69,8 +68,8 @@ public partial class MyPixelData
 	{
 		// nx and ny are fractions of the frame and are truncated toward zero. For example, nx 0.5
 		// on width 640 gives x 320.
-		int x = (int)(nx * (float)Width);
-		int y = (int)(ny * (float)Height);
+		int x = (int)(nx * Width);
+		int y = (int)(ny * Height);
 		return AverageColor(x, y, windowSize, ref color);
 	}
 

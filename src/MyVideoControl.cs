@@ -53,17 +53,17 @@ public class MyVideoControl : MonoBehaviour, ITrackerEventHandler
 			// Fits the video to the screen by aspect. For a 800x480 screen and a 640x480 video:
 			// widthAtScreenHeight is 640, which is not above 800, and heightAtScreenWidth is 600,
 			// so VideoYScale is 480/600 = 0.8.
-			float widthAtScreenHeight = (float)Screen.height * myPixelData.AspectRatio;
-			float heightAtScreenWidth = (float)Screen.width / myPixelData.AspectRatio;
-			if (widthAtScreenHeight > (float)Screen.width)
+			float widthAtScreenHeight = Screen.height * myPixelData.AspectRatio;
+			float heightAtScreenWidth = Screen.width / myPixelData.AspectRatio;
+			if (widthAtScreenHeight > Screen.width)
 			{
 				VideoYScale = 1f;
-				VideoXScale = (float)Screen.width / widthAtScreenHeight;
+				VideoXScale = Screen.width / widthAtScreenHeight;
 			}
 			else
 			{
 				VideoXScale = 1f;
-				VideoYScale = (float)Screen.height / heightAtScreenWidth;
+				VideoYScale = Screen.height / heightAtScreenWidth;
 			}
 		}
 		return myPixelData;
