@@ -219,8 +219,8 @@ public partial class ImageColorControl : MonoBehaviour, ITrackableEventHandler
 							setToolBarObjVisible (targetObj, true);
 							SetCueVisible (false);
 							exTexMateril.mainTexture = extractedTex;
-							// Returning here skips lines 217-218, so the cue stays hidden once the
-							// texture is captured.
+							// Returning here skips the SetCueVisible (true) and xlastValue update below,
+							// so the cue stays hidden once the texture is captured.
 							return;
 						}
 					}
