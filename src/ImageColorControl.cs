@@ -61,7 +61,7 @@ public class Manager : MonoBehaviour
 }
 
 
-public partial class ImageColorControl : MonoBehaviour, ITrackableEventHandler
+public class ImageColorControl : MonoBehaviour, ITrackableEventHandler
 {
 
 	private float internalTime = 2.0f;

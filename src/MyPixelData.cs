@@ -1,7 +1,7 @@
 using UnityEngine;
 using Vuforia;
 
-public partial class MyPixelData
+public class MyPixelData
 {
 	public MyPixelData()
 	{
